@@ -1094,8 +1094,7 @@ internal sealed class NativeInstallerForm : Form
 
     private static void CreateShortcut(string shortcutPath, string targetPath)
     {
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = targetPath;
         shortcut.WorkingDirectory = Path.GetDirectoryName(targetPath);

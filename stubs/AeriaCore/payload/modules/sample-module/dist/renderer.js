@@ -1,0 +1,1 @@
+console.log("sample-module renderer");

@@ -742,7 +742,7 @@ internal sealed class NativeInstallerForm : Form
     {
         // A null or empty receipt path means no receipt is written.
         if (string.IsNullOrEmpty(receipt)) return;
-        Directory.CreateDirectory(Path.GetDirectoryName(receipt));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(receipt)));
         File.WriteAllText(receipt, new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(value));
     }
 

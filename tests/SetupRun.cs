@@ -41,12 +41,7 @@ internal sealed class SetupRun : IDisposable
 
     public Process Start(params string[] args)
     {
-        ProcessStartInfo info = new ProcessStartInfo("mono") { WorkingDirectory = Root, RedirectStandardOutput = true };
-        info.ArgumentList.Add(SetupExe);
-        foreach (string arg in args)
-        {
-            info.ArgumentList.Add(arg);
-        }
+        ProcessStartInfo info = new ProcessStartInfo("mono", args.Prepend(SetupExe)) { WorkingDirectory = Root, RedirectStandardOutput = true };
         info.Environment["HOME"] = Home;
         info.Environment["LOCALAPPDATA"] = LocalAppData;
         info.Environment["TMPDIR"] = Temp;

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class WindowTests
@@ -41,13 +42,7 @@ public class WindowTests
 
     private static string XDo(params string[] args)
     {
-        ProcessStartInfo info = new ProcessStartInfo("timeout") { RedirectStandardOutput = true };
-        info.ArgumentList.Add("30");
-        info.ArgumentList.Add("xdotool");
-        foreach (string arg in args)
-        {
-            info.ArgumentList.Add(arg);
-        }
+        ProcessStartInfo info = new ProcessStartInfo("timeout", args.Prepend("xdotool").Prepend("30")) { RedirectStandardOutput = true };
         using (Process xdotool = Process.Start(info))
         {
             string output = xdotool.StandardOutput.ReadToEnd().Trim();

@@ -12,10 +12,12 @@ using Microsoft.Win32;
 internal sealed class NativeInstallerForm : Form
 {
     /// <summary>
-    /// Matched by image name anywhere on the system, not only inside the install folder.
+    /// Matched by image name anywhere on the system, not only inside the install folder. Names that
+    /// other programs share, such as ffmpeg or electron, stay off this list: their copies inside an
+    /// earlier install are ended by the folder pass in TerminateAllAeriaProcesses.
     /// </summary>
     private static readonly string[] KnownProcessNames = new string[] {
-        "AeriaCore", "AeriaCoreServer", "window_restorer", "KeyWatcher", "ffmpeg", "Aeria-CS2-Launcher", "ltk-manager", "ltk_patcher_host", "electron"
+        "AeriaCore", "AeriaCoreServer", "window_restorer", "KeyWatcher", "Aeria-CS2-Launcher", "ltk-manager", "ltk_patcher_host"
     };
 
     [DllImport("user32.dll")]
@@ -89,7 +91,9 @@ internal sealed class NativeInstallerForm : Form
             Location = new Point(748, 3),
             TabStop = false
         };
-        closeButton.Click += delegate { Close(); };
+        // While the progress panel shows, closing would end the process halfway through the
+        // install, after the old files were deleted, so the button does nothing then.
+        closeButton.Click += delegate { if (!progressPanel.Visible) Close(); };
         titleBar.Controls.Add(closeButton);
 
         selectionPanel = new Panel
@@ -311,6 +315,7 @@ internal sealed class NativeInstallerForm : Form
                     }
                 }
                 catch { }
+                finally { p.Dispose(); }
             }
         }
         catch { }
@@ -324,8 +329,10 @@ internal sealed class NativeInstallerForm : Form
         }
 
         // This second pass kills any process whose executable lies under the target folder,
-        // whatever its name. The appended separator stops C:\App from matching C:\AppData.
-        if (!string.IsNullOrEmpty(target) && Directory.Exists(target))
+        // whatever its name, once the folder holds an earlier install's AeriaCore.exe; a folder of
+        // the user's own keeps its programs running. The appended separator stops C:\App from
+        // matching C:\AppData.
+        if (!string.IsNullOrEmpty(target) && File.Exists(Path.Combine(target, "AeriaCore.exe")))
         {
             try
             {
@@ -358,6 +365,7 @@ internal sealed class NativeInstallerForm : Form
                         }
                     }
                     catch { }
+                    finally { p.Dispose(); }
                 }
             }
             catch { }
@@ -452,7 +460,9 @@ internal sealed class NativeInstallerForm : Form
 
     private static void RemoveExistingInstallation(String target, IntegrityManifest manifest, HashSet<string> excludedModules, Action<int, string, string> report)
     {
-        if (string.IsNullOrEmpty(target) || !Directory.Exists(target)) return;
+        // Only a folder that holds AeriaCore.exe is an earlier install. Any other folder, such as
+        // one of the user's own, keeps its files.
+        if (string.IsNullOrEmpty(target) || !File.Exists(Path.Combine(target, "AeriaCore.exe"))) return;
 
         if (report != null)
         {
@@ -1128,10 +1138,13 @@ internal sealed class NativeInstallerForm : Form
             bool hasProcess = false;
             foreach (Process process in Process.GetProcessesByName(processName))
             {
-                if (process.Id != currentPid)
+                using (process)
                 {
-                    hasProcess = true;
-                    break;
+                    if (process.Id != currentPid)
+                    {
+                        hasProcess = true;
+                        break;
+                    }
                 }
             }
             if (!hasProcess) return;
@@ -1149,6 +1162,7 @@ internal sealed class NativeInstallerForm : Form
                 }
             }
             catch { }
+            finally { process.Dispose(); }
         }
     }
 

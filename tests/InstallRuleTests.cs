@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using Xunit;
@@ -15,6 +16,8 @@ public class InstallRuleTests
             string[] staleFiles = { "old.exe", "old.dll", "old.pak", "old.bin", "old.dat", "x.bak", "x.old", "x.tmp", "vk_swiftshader_icd.json", "resources/stale.asar", "locales/stale.pak" };
             string[] staleFolders = { "resources_old1", "app_tmp2", "~trash" };
             string[] keptFiles = { "settings.json", "userdata/profile.txt" };
+            // The application of an earlier install marks the folder as AeriaCore's own.
+            Write(run.Target, "AeriaCore.exe", "old");
             foreach (string folder in staleFolders)
             {
                 Write(run.Target, folder + "/file.txt", "stale");
@@ -67,6 +70,7 @@ public class InstallRuleTests
         using (SetupRun run = new SetupRun())
         {
             string newer = "{\"id\":\"Sample_Module\",\"version\":\"1.0.1\",\"host_api\":1}";
+            Write(run.Target, "AeriaCore.exe", "old");
             Write(run.Target, BundledModule + "/module.json", newer);
             Write(run.Target, BundledModule + "/dist/renderer.js", "newer");
 
@@ -80,6 +84,7 @@ public class InstallRuleTests
         // A copy of the same version is replaced by the bundled one.
         using (SetupRun run = new SetupRun())
         {
+            Write(run.Target, "AeriaCore.exe", "old");
             Write(run.Target, BundledModule + "/module.json", "{\"id\":\"sample-module\",\"version\":\"1.0.0\",\"host_api\":1}");
             Write(run.Target, BundledModule + "/dist/renderer.js", "installed");
             Write(run.Target, BundledModule + "/dist/stale.js", "installed");
@@ -89,6 +94,31 @@ public class InstallRuleTests
             Dictionary<string, string> files = run.ReadVerifiedFiles();
             Assert.Equal(files[BundledModule + "/dist/renderer.js"], SetupRun.Sha256(Path.Combine(run.Target, BundledModule, "dist/renderer.js")));
             Assert.False(File.Exists(Path.Combine(run.Target, BundledModule, "dist/stale.js")));
+        }
+    }
+
+    [Fact]
+    public void AFolderWithoutAnInstallAndProgramsOfOtherProductsAreLeftAlone()
+    {
+        // The user's own folder holds no AeriaCore.exe, and ffmpeg, a program that other products
+        // ship too, runs from elsewhere.
+        using (SetupRun run = new SetupRun())
+        {
+            Directory.CreateDirectory(run.Target);
+            File.Copy("/bin/sleep", Path.Combine(run.Target, "tool.exe"));
+            File.Copy("/bin/sleep", Path.Combine(run.Root, "ffmpeg"));
+            using (Process tool = Process.Start(Path.Combine(run.Target, "tool.exe"), "60"))
+            using (Process ffmpeg = Process.Start(Path.Combine(run.Root, "ffmpeg"), "60"))
+            {
+                run.RunSilent();
+
+                run.ReadVerifiedFiles();
+                Assert.True(File.Exists(Path.Combine(run.Target, "tool.exe")));
+                Assert.False(tool.HasExited);
+                Assert.False(ffmpeg.HasExited);
+                tool.Kill();
+                ffmpeg.Kill();
+            }
         }
     }
 

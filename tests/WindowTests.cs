@@ -24,6 +24,8 @@ public class WindowTests
                 XDo("mousemove", "--window", dialog, "80", "71", "click", "1");
                 Click("^OK$");
                 Click("^INSTALL NOW$");
+                // The × at the title bar's right end does nothing while the install runs.
+                XDo("mousemove", "--window", window, "769", "24", "click", "1");
 
                 Assert.True(setup.WaitForExit(60000));
                 foreach (string file in SetupRun.PayloadFiles)

@@ -458,7 +458,7 @@ internal sealed class NativeInstallerForm : Form
         catch { }
     }
 
-    private static void RemoveExistingInstallation(String target, IntegrityManifest manifest, HashSet<string> excludedModules, Action<int, string, string> report)
+    private static void RemoveExistingInstallation(string target, IntegrityManifest manifest, HashSet<string> excludedModules, Action<int, string, string> report)
     {
         // Only a folder that holds AeriaCore.exe is an earlier install. Any other folder, such as
         // one of the user's own, keeps its files.
@@ -756,7 +756,7 @@ internal sealed class NativeInstallerForm : Form
         File.WriteAllText(receipt, new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(value));
     }
 
-    private static IntegrityManifest PerformInstall(String target, Action<int, string, string> report = null)
+    private static IntegrityManifest PerformInstall(string target, Action<int, string, string> report = null)
     {
         // Free space is checked before anything is deleted, so a full drive leaves the old version
         // in place.
@@ -1171,7 +1171,7 @@ internal sealed class NativeInstallerForm : Form
     /// to a log in the temp folder. The application is started only after a verified install, and
     /// only if its exe exists.
     /// </summary>
-    internal static void RunSilentInstall(String target, String receipt = null)
+    internal static void RunSilentInstall(string target, string receipt = null)
     {
         try
         {
@@ -1201,7 +1201,7 @@ internal sealed class NativeInstallerForm : Form
     private static void Main(string[] args)
     {
         bool silent = false;
-        String receipt = null;
+        string receipt = null;
         string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AeriaCoreProductName);
 
         if (args != null)

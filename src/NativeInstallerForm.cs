@@ -885,8 +885,8 @@ internal sealed class NativeInstallerForm : Form
         // quoting. The output path must follow -o with no space.
         ProcessStartInfo startInfo = new ProcessStartInfo
         {
-            // Overwrite existing files during updates
             FileName = extractorPath,
+            // -aoa overwrites existing files during updates.
             Arguments = "x -aoa -y -bsp1 -xr!themes -xr!assets" + exclusions + " -o\"" + targetDir + "\" \"" + archivePath + "\"",
             CreateNoWindow = true,
             UseShellExecute = false,
